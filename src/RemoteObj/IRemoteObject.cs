@@ -1,0 +1,7 @@
+namespace RemoteObj
+{
+    public interface IRemoteObject
+    {
+        void UploadImgGallery(string uploadInfo);
+    }
+}
