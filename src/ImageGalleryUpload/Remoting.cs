@@ -27,7 +27,7 @@ namespace ImageGalleryUpload
 
             IpcChannel channel = new IpcChannel(props, clientProvider, serverProvider);
 
-            ChannelServices.RegisterChannel(channel, true);
+            ChannelServices.RegisterChannel(channel, Type.GetType("Mono.Runtime") == null);
 
             RemoteObj = new RemoteObject();
             RemotingServices.Marshal(RemoteObj, "ImgGalleryRemoteObject.rem", typeof(RemoteObject));
