@@ -1,5 +1,5 @@
 // Stand-in for the image-gallery web API server, which can't be had here: it serves the three calls
-// that ImageGalleryUpload makes and stores what it is sent in a folder.
+// that ImageGalleryUpload makes and stores what it is sent in a folder. An upload with an empty ticket is refused with "0".
 // Usage: mono ImageGalleryServer.exe <url prefix, e.g. http://127.0.0.1:8080/> <folder>
 using System;
 using System.IO;
@@ -56,6 +56,10 @@ namespace ImageGalleryServer
                 return null;
             }
             var parts = content.ReadAsMultipartAsync().Result.Contents.ToDictionary(p => p.Headers.ContentDisposition.Name.Trim('"'));
+            if (parts["ticket"].ReadAsStringAsync().Result == "")
+            {
+                return "0";
+            }
             HttpContent file = parts["fileData"];
             string dir = Path.Combine(folder, parts["imageID"].ReadAsStringAsync().Result);
             if (api == "result/insert")
