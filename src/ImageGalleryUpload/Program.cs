@@ -238,6 +238,10 @@ namespace ImageGalleryUpload
                 FileStream fileStream = new FileStream(jnUploadInfo.filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 byte[] fileByte = new byte[(int)fileStream.Length];
                 fileStream.Read(fileByte, 0, (int)fileStream.Length);
+                if (fileStream != null)
+                {
+                    fileStream.Close();
+                }
                 byte[] uploadBytes = ZipUtils.Compress(fileByte);
 
                 Dictionary<string, HttpHelper.Data> dataDict = new Dictionary<string, HttpHelper.Data>();
@@ -262,11 +266,7 @@ namespace ImageGalleryUpload
                     dataDict.Add("fileData", data);
                 }
                 strResult = HttpHelper.PostResponseString(apiURL, parm, dataDict);
-                if (fileStream != null)
-                {
-                    fileStream.Close();
-                }
-                if (jnUploadInfo.fileType == "1" && File.Exists(jnUploadInfo.filePath))
+                if (jnUploadInfo.fileType == "1" && strResult == "1" && File.Exists(jnUploadInfo.filePath))
                 {
                     File.Delete(jnUploadInfo.filePath);
                 }

@@ -54,7 +54,7 @@ namespace ImageGalleryUpload.Tests
         }
 
         [Fact]
-        public void ResultIsStoredOnceAndDeletedLocally()
+        public void ResultIsStoredOnceAndDeletedLocallyOnlyWhenAccepted()
         {
             string first = Path.Combine(Bin, "Result", "first.txt");
             string second = Path.Combine(Bin, "Result", "second.txt");
@@ -75,11 +75,18 @@ namespace ImageGalleryUpload.Tests
 
             Send("1", "second.txt", "img2");
             Assert.Equal("POST result/existsFile -> 200 1", NextRequest());
+            string refused = Path.Combine(Bin, "Result", "refused.txt");
+            File.WriteAllText(refused, "refused");
+            Send("1", "refused.txt", "img2", "");
+            Assert.Equal("POST result/existsFile -> 200 0", NextRequest());
+            Assert.Equal("POST result/insert -> 200 0", NextRequest());
             Send("0", NewImage(), "img2");
             Assert.Equal("POST imageFiles/uploadFile -> 200 1", NextRequest());
             Assert.Equal(2, Directory.GetFiles(Path.Combine(_store, "img2"), "*", SearchOption.AllDirectories).Length);
             Assert.True(File.Exists(second));
+            Assert.True(File.Exists(refused));
             File.Delete(second);
+            File.Delete(refused);
         }
 
         [Fact]
@@ -126,9 +133,9 @@ namespace ImageGalleryUpload.Tests
         /// <summary>
         /// Sends one request, retrying while the program has not yet published its object.
         /// </summary>
-        static void Send(string fileType, string filePath, string imageId)
+        static void Send(string fileType, string filePath, string imageId, string ticket = "t")
         {
-            var info = new { ticket = "t", fileType, filePath, imageMd5 = "m", fileId = "f", imageId };
+            var info = new { ticket, fileType, filePath, imageMd5 = "m", fileId = "f", imageId };
             string uploadInfo = JsonConvert.SerializeObject(new { uploadInfo = new[] { info } });
             for (int i = 0; ; i++)
             {
