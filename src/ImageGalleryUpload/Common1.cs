@@ -5,18 +5,18 @@ namespace ImageGalleryUpload
     public class Common1
     {
 
-        public static string PraseJsonWriter(JsonObject qf)
+        public static string PraseJsonWriter(JsonObject jsonObject)
         {
-            JsonWriter wt = new JsonWriter();
-            qf.Write(wt);
-            return wt.ToString();
+            JsonWriter writer = new JsonWriter();
+            jsonObject.Write(writer);
+            return writer.ToString();
         }
 
-        public static string PraseJsonWriter(JsonArray qf)
+        public static string PraseJsonWriter(JsonArray jsonArray)
         {
-            JsonWriter wt = new JsonWriter();
-            qf.Write(wt);
-            return wt.ToString();
+            JsonWriter writer = new JsonWriter();
+            jsonArray.Write(writer);
+            return writer.ToString();
         }
     }
 }
