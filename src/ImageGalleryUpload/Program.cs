@@ -42,7 +42,7 @@ namespace ImageGalleryUpload
                         }
                         else
                         {
-                            System.Environment.Exit(0);
+                            Environment.Exit(0);
                         }
                     }
                     string uploadInfo = string.Empty;
@@ -105,7 +105,7 @@ namespace ImageGalleryUpload
                 string url = ApiHelper.GetURL("DwgGrillTool.exe.config", "ImageGalleryAPI");
                 if (string.IsNullOrEmpty(url))
                 {
-                    url = Velnera.Utils.GlobalDefines.ImageGalleryAPI;
+                    url = GlobalDefines.ImageGalleryAPI;
                 }
                 _imageFilesExistAPI = url + "imageGallery/insert";
                 _imageFilesInsertAPI = url + "imageFiles/uploadFile";
@@ -283,8 +283,7 @@ namespace ImageGalleryUpload
         {
             string logPath = @"d:/";
             string Filepath;
-            DateTime now = System.DateTime.Now;
-            string name = now.ToString("yyyyMMdd");
+            string name = DateTime.Now.ToString("yyyyMMdd");
             Filepath = name + "ImageGalleryUpload.txt";
 
             if (logPath.EndsWith("/") || logPath.EndsWith("\\"))
@@ -299,7 +298,7 @@ namespace ImageGalleryUpload
             StreamWriter sw;
             fs = new FileStream(Filepath, FileMode.Append);
             sw = new StreamWriter(fs);
-            sw.WriteLine(System.DateTime.Now.ToString() + "\t" + strLog);
+            sw.WriteLine(DateTime.Now.ToString() + "\t" + strLog);
             sw.Flush();
             sw.Close();
             fs.Close();

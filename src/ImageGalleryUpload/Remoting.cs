@@ -22,7 +22,7 @@ namespace ImageGalleryUpload
 
             serverProvider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low;
 
-            System.Collections.IDictionary props = new System.Collections.Hashtable();
+            IDictionary props = new Hashtable();
             props["portName"] = "channelImgGallery";
 
             IpcChannel channel = new IpcChannel(props, clientProvider, serverProvider);
