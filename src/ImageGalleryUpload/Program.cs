@@ -156,7 +156,7 @@ namespace ImageGalleryUpload
                 jnUploadInfo.ticket = infoObj["ticket"].ToString();
                 string fileType = infoObj["fileType"].ToString();
                 string filePath = infoObj["filePath"].ToString();
-                if (!string.IsNullOrEmpty(filePath) && filePath.IndexOf("\\/") > 0)
+                if (!string.IsNullOrEmpty(filePath) && filePath.IndexOf("\\/") >= 0)
                 {
                     filePath = filePath.Replace("\\/", "/");
                 }

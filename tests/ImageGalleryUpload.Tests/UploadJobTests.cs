@@ -48,7 +48,7 @@ namespace ImageGalleryUpload.Tests
         public void ImageIsStoredUnderItsImageId()
         {
             string image = NewImage();
-            Send("0", image, "img1");
+            Send("0", image.Replace("/", "\\/"), "img1");
             Assert.Equal("POST imageFiles/uploadFile -> 200 1", NextRequest());
             Assert.Equal(File.ReadAllBytes(image), File.ReadAllBytes(Path.Combine(_store, "img1", Path.GetFileName(image))));
         }
